@@ -1,0 +1,4 @@
+namespace ServerLogic
+{
+    internal delegate void GameStartEventHandler(object sender);
+}
