@@ -132,8 +132,8 @@ namespace Server.Network
                 lock (_anonymousConnections)
                     _anonymousConnections.Add(connection);
 
-                connection.BeginReceive();
                 connection.OnPackageReceived += connection_OnPackageReceived;
+                connection.BeginReceive();
 
                 _acceptSocket.BeginAccept(AcceptCallback, null);
             }
