@@ -10,6 +10,7 @@ namespace Protocol
         GET_MAPLIST,            //Запрос списка карт
         CREATE_GAME,            //Создание игры на карте
         CHOSEN_GAME,            //Выбор игры для присоединения
-        CHOSEN_GAME_CONFIRM     //Подтверждение выбора игры с картой и игроками
+        CHOSEN_GAME_CONFIRM,    //Подтверждение выбора игры с картой и игроками
+        MAPLIST                 //Список карт
     }
 }

@@ -6,6 +6,7 @@ using System.IO;
 using Server.Network;
 using System.Text;
 using System;
+using System.Linq;
 
 
 namespace Server
@@ -44,6 +45,12 @@ namespace Server
         //Список доступных для игры игр
         private List<Game> _availiableGames = new List<Game>(0);
 
+        //Карты из файла конфигурации, на которых можно создать игру
+        private List<Logic.Map> _maps = new List<Logic.Map>(0);
+
+        //Номер, который получит следующая созданная игра
+        private static int __nextGameId;
+
         //Создание экземпляра класса и инициализация конфигурациии
         public Server(string configFileName)
         {
@@ -65,6 +72,15 @@ namespace Server
                 {
                     _ip = sr.ReadLine();   //IP-адрес сервера
                     _port = Convert.ToInt32(sr.ReadLine());    //Порт сервера
+
+                    //Карты сервера, по одной в строке: Название;НаибольшееКоличествоИгроков
+                    _maps = new List<Logic.Map>(0);
+                    string line;
+                    while ((line = sr.ReadLine()) != null)
+                    {
+                        string[] map = line.Split(';');
+                        _maps.Add(new Logic.Map() { Name = map[0], MaxPlayers = Convert.ToInt32(map[1]) });
+                    }
                 }
                 result = true;
             }
@@ -253,7 +269,7 @@ namespace Server
             user.OnUserDisconnect -= this.UserOnDisconnect;
 
             lock (_users)
-                _users.Remove(user.UserID);
+                _users.Remove(_users.First(pair => pair.Value == user).Key);
 
             if (user.UserGame != null)
             {
@@ -299,16 +315,18 @@ namespace Server
 
         private void GetMapsListMessageHandler(User user, byte[] data)
         {
+            MapsList maps = new MapsList() { Maps = _maps };
+            user.Send(Command.MAPLIST, _serializer.Serialize<MapsList>(maps));
         }
 
         private void CreateGameMessageHandler(User user, byte[] data)
         {
             user.UserID = 1;
             Game game = Game.CreateGame(user, data);
-            game.GameID = _games.Count;
-            game.CurrentPlayer = 1;
             if (game == null)
                 return;
+            game.GameID = __nextGameId++;
+            game.CurrentPlayer = 1;
 
             Console.WriteLine("New game is created! ID = " + game.GameID);
             //Формирование события при окончании игры
@@ -326,6 +344,11 @@ namespace Server
             {
                     games.Games.Add(new GamesList.Game(item.GameID, item.MapOfTheGame.MaxPlayers, item.ListOfTheUsers.Count));
 
+            }
+
+            foreach (var item in _users.Values)
+            {
+                item.Send(Command.GAMELIST, _serializer.Serialize<GamesList>(games));
             }
         }
 

@@ -45,7 +45,7 @@ namespace Server.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            File.WriteAllLines("init.txt", new[] { "127.0.0.1", port.ToString() });
+            File.WriteAllLines("init.txt", new[] { "127.0.0.1", port.ToString(), "Duel;2", "Four;4" });
             return port;
         }
 
