@@ -3,7 +3,7 @@ using ProtoBuf;
 
 namespace Protocol
 {
-    //Список игр сервера
+    //Список игр сервера, к которым ещё можно присоединиться
     [ProtoContract]
     public class GamesList
     {

@@ -70,17 +70,22 @@ namespace Server
             {
                 using (StreamReader sr = new StreamReader(_configFileName))
                 {
-                    _ip = sr.ReadLine();   //IP-адрес сервера
-                    _port = Convert.ToInt32(sr.ReadLine());    //Порт сервера
+                    string ip = sr.ReadLine();   //IP-адрес сервера
+                    int port = Convert.ToInt32(sr.ReadLine());    //Порт сервера
 
                     //Карты сервера, по одной в строке: Название;НаибольшееКоличествоИгроков
-                    _maps = new List<Logic.Map>(0);
+                    List<Logic.Map> maps = new List<Logic.Map>(0);
                     string line;
                     while ((line = sr.ReadLine()) != null)
                     {
                         string[] map = line.Split(';');
-                        _maps.Add(new Logic.Map() { Name = map[0], MaxPlayers = Convert.ToInt32(map[1]) });
+                        maps.Add(new Logic.Map() { Name = map[0], MaxPlayers = Convert.ToInt32(map[1]) });
                     }
+
+                    //Значения из файла заменяют текущие, только когда он прочитан без ошибок
+                    _ip = ip;
+                    _port = port;
+                    _maps = maps;
                 }
                 result = true;
             }
@@ -112,22 +117,31 @@ namespace Server
             _listener.OnUserAuth -= this.OnUserAuth;
             _listener = null;
 
-            foreach (Game game in _games.Values)
+            lock (_games)
             {
-                game.OnGameStart -= GameOnGameStartEventHandler;
-                game.OnGameEnd -= GameOnGameEndEventHandler;
-                while (game.ListOfTheUsers.Count > 0)
-                    game.DeletePlayer(game.ListOfTheUsers[0]);
+                foreach (Game game in _games.Values)
+                {
+                    game.OnGameStart -= GameOnGameStartEventHandler;
+                    game.OnGameEnd -= GameOnGameEndEventHandler;
+                    while (game.ListOfTheUsers.Count > 0)
+                        game.DeletePlayer(game.ListOfTheUsers[0]);
+                }
+                _games.Clear();
             }
-            _games.Clear();
 
-            foreach (User user in _users.Values)
+            lock (_availiableGames)
+                _availiableGames.Clear();
+
+            lock (_users)
             {
-                user.OnPackageReceived -= this.UserOnPackageReceived;
-                user.OnUserDisconnect -= this.UserOnDisconnect;
-                user.Disconnect();
+                foreach (User user in _users.Values)
+                {
+                    user.OnPackageReceived -= this.UserOnPackageReceived;
+                    user.OnUserDisconnect -= this.UserOnDisconnect;
+                    user.Disconnect();
+                }
+                _users.Clear();
             }
-            _users.Clear();
         }
 
         //Перезапуск сервера, остановка текущего слушателя и создание нового, с перезагрузкой
@@ -179,8 +193,8 @@ namespace Server
             bool needLoop = true;
             while (needLoop)
             {
-                //Получение команды от администратора
-                command = Console.ReadLine();
+                //Получение команды от администратора, конец ввода закрывает сервер
+                command = Console.ReadLine() ?? "quit";
 
                 switch (command.ToLower())
                 {
@@ -268,8 +282,9 @@ namespace Server
             user.OnPackageReceived -= this.UserOnPackageReceived;
             user.OnUserDisconnect -= this.UserOnDisconnect;
 
+            //Запись ищется по пользователю: в игре его UserID - номер игрока, а после остановки сервера записи уже нет
             lock (_users)
-                _users.Remove(_users.First(pair => pair.Value == user).Key);
+                _users.Remove(_users.FirstOrDefault(pair => pair.Value == user).Key);
 
             if (user.UserGame != null)
             {
@@ -305,9 +320,12 @@ namespace Server
         private void GetGamesListMessageHandler(User user, byte[] data)
         {
             GamesList games = new GamesList();
-            foreach (Game item in _games.Values)
+            lock (_availiableGames)
             {
-                    games.Games.Add(new GamesList.Game(item.GameID, item.MapOfTheGame.MaxPlayers, item.ListOfTheUsers.Count));
+                foreach (Game item in _availiableGames)
+                {
+                        games.Games.Add(new GamesList.Game(item.GameID, item.MapOfTheGame.MaxPlayers, item.ListOfTheUsers.Count));
+                }
             }
 
             user.Send(Command.GAMELIST, _serializer.Serialize<GamesList>(games));
@@ -340,15 +358,21 @@ namespace Server
                 _availiableGames.Add(game);
 
             GamesList games = new GamesList();
-            foreach (Game item in _games.Values)
+            lock (_availiableGames)
             {
-                    games.Games.Add(new GamesList.Game(item.GameID, item.MapOfTheGame.MaxPlayers, item.ListOfTheUsers.Count));
+                foreach (Game item in _availiableGames)
+                {
+                        games.Games.Add(new GamesList.Game(item.GameID, item.MapOfTheGame.MaxPlayers, item.ListOfTheUsers.Count));
 
+                }
             }
 
-            foreach (var item in _users.Values)
+            lock (_users)
             {
-                item.Send(Command.GAMELIST, _serializer.Serialize<GamesList>(games));
+                foreach (var item in _users.Values)
+                {
+                    item.Send(Command.GAMELIST, _serializer.Serialize<GamesList>(games));
+                }
             }
         }
 
@@ -391,6 +415,9 @@ namespace Server
             lock (_games)
                 _games.Remove(game.GameID);
 
+            lock (_availiableGames)
+                _availiableGames.Remove(game);
+
             Console.WriteLine("Game is ended! ID = " + game.GameID);
         }
 
@@ -401,14 +428,20 @@ namespace Server
                 _availiableGames.Remove(game);
 
             GamesList games = new GamesList();
-            foreach (Game existingGame in _games.Values)
+            lock (_availiableGames)
             {
-                games.Games.Add(new GamesList.Game(existingGame.GameID, existingGame.MapOfTheGame.MaxPlayers, existingGame.ListOfTheUsers.Count));
+                foreach (Game existingGame in _availiableGames)
+                {
+                    games.Games.Add(new GamesList.Game(existingGame.GameID, existingGame.MapOfTheGame.MaxPlayers, existingGame.ListOfTheUsers.Count));
+                }
             }
 
-            foreach (var item in _users.Values)
+            lock (_users)
             {
-                item.Send(Command.GAMELIST, _serializer.Serialize<GamesList>(games));
+                foreach (var item in _users.Values)
+                {
+                    item.Send(Command.GAMELIST, _serializer.Serialize<GamesList>(games));
+                }
             }
             Console.WriteLine("Game is started! ID = " + game.GameID);
         }

@@ -88,7 +88,7 @@ namespace Server.Tests
                 bob.Send(Command.CHOSEN_GAME, new Identifier() { Id = id });
                 server.WaitFor("Game is started! ID = " + id);
                 foreach (TestClient user in new[] { alice, bob })
-                    Assert.Equal(2, Assert.Single(user.Receive<GamesList>(Command.GAMELIST).Games).PlayersCount);
+                    Assert.Empty(user.Receive<GamesList>(Command.GAMELIST).Games);
             }
         }
 

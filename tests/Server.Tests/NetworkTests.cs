@@ -23,6 +23,47 @@ namespace Server.Tests
                     Assert.Equal(aliceId + 1, bob.Login("bob"));
                     server.WaitFor("User bob connected!");
                 }
+
+                //AUTH сразу за подключением приходит раньше, чем сервер начинает приём
+                for (int i = 0; i < 5; i++)
+                {
+                    Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    socket.Connect(IPAddress.Loopback, port);
+                    socket.Send(PackageWorker.GetPackage(Command.AUTH,
+                        ProtoBufSerializer.GetInstance().Serialize(new AuthInfo() { Login = "user" + i })));
+                }
+                for (int i = 0; i < 5; i++)
+                    server.WaitFor("User user" + i + " connected!");
+            }
+        }
+
+        [Fact]
+        public void ClosedAnonymousConnectionsLeaveTheListenerAndStopClosesTheRest()
+        {
+            AnonymousCountingListener listener = new AnonymousCountingListener();
+            listener.Start();
+            TestClient[] clients = { new TestClient(listener.Port), new TestClient(listener.Port), new TestClient(listener.Port) };
+            Assert.True(SpinWait.SpinUntil(() => listener.AnonymousCount == 3, 5000));
+            clients[0].Dispose();
+            Assert.True(SpinWait.SpinUntil(() => listener.AnonymousCount == 2, 5000));
+            listener.Stop();
+            Assert.True(clients[1].Closed.Wait(5000) && clients[2].Closed.Wait(5000));
+        }
+
+        //Слушатель на свободном порту 127.0.0.1, который показывает число своих анонимных соединений
+        private class AnonymousCountingListener : ConnectionsListener
+        {
+            public AnonymousCountingListener() : base("127.0.0.1", 0)
+            {
+            }
+
+            public int AnonymousCount
+            {
+                get
+                {
+                    lock (_anonymousConnections)
+                        return _anonymousConnections.Count;
+                }
             }
         }
 

@@ -95,10 +95,10 @@ namespace Server.Network
         {
             InitSocket(_ipEndPoint, _connectionsCount);            
 
+            _started = true;
+
             for (int i = 0; i < _connectionsCount; i++)
                 _acceptSocket.BeginAccept(AcceptCallback, null);
-
-            _started = true;
         }
 
         //Деактивирует слушатель, закрывает активные подключения
@@ -109,7 +109,8 @@ namespace Server.Network
 
             lock(_anonymousConnections)
             {
-                for (int i = 0; i < _anonymousConnections.Count; i++)
+                //С конца, так как закрытое соединение само удаляется из списка
+                for (int i = _anonymousConnections.Count - 1; i >= 0; i--)
                     _anonymousConnections[i].CloseConnection();
 
                 _anonymousConnections.Clear();
@@ -133,13 +134,18 @@ namespace Server.Network
                     _anonymousConnections.Add(connection);
 
                 connection.OnPackageReceived += connection_OnPackageReceived;
+                connection.OnConnectionClosed += connection_OnConnectionClosed;
                 connection.BeginReceive();
 
                 _acceptSocket.BeginAccept(AcceptCallback, null);
             }
-            catch (SocketException)
+            catch (SocketException e)
             {
                 CloseConnection(connection);
+
+                //Подключение сорвалось при приёме, а слушатель не закрыт - принимаем следующее
+                if (e.SocketErrorCode != SocketError.OperationAborted)
+                    _acceptSocket.BeginAccept(AcceptCallback, null);
             }
             catch (Exception e)
             {
@@ -160,6 +166,7 @@ namespace Server.Network
                     INetworkingProvider connection = (INetworkingProvider)sender;
 
                     connection.OnPackageReceived -= this.connection_OnPackageReceived;
+                    connection.OnConnectionClosed -= this.connection_OnConnectionClosed;
                     lock (_anonymousConnections)
                         _anonymousConnections.Remove(connection);
 
@@ -170,6 +177,13 @@ namespace Server.Network
                     Console.WriteLine("Data received from anonymous user! Command : " + command);
                     break;
             }
+        }
+
+        //Удаляет закрытое анонимное подключение из списка анонимных
+        private void connection_OnConnectionClosed(object sender)
+        {
+            lock (_anonymousConnections)
+                _anonymousConnections.Remove((INetworkingProvider)sender);
         }
 
         //Закрывает указанное подключение и удаляет его из списка анонимных
