@@ -15,7 +15,7 @@ namespace Server
     {
         static void Main(string[] args)
         {
-            Server s = new Server("init.txt");
+            new Server("init.txt");
         }
 
         //Название файла конфигурации
@@ -228,7 +228,7 @@ namespace Server
                             timeWorked.Hours.ToString("0") + " hours " + timeWorked.Minutes.ToString("0") + " minutes and " + 
                             timeWorked.Seconds.ToString("0") + " seconds");
                         statusInfo.AppendLine("Configuration loaded : " + _configFileName);
-                        statusInfo.AppendLine("Server IP is         : " + _ip.ToString());
+                        statusInfo.AppendLine("Server IP is         : " + _ip);
                         statusInfo.AppendLine("Connection Listener  : " + (_listener.Started ? "Started" : "Stopped"));
                         statusInfo.AppendLine("Users on server      : " + _users.Count);
                         statusInfo.Append("Games running        : " + _games.Count);
@@ -288,8 +288,7 @@ namespace Server
 
             if (user.UserGame != null)
             {
-                Game game = user.UserGame;
-                game.DeletePlayer(user);
+                user.UserGame.DeletePlayer(user);
             }
 
             Console.WriteLine("User " + user.UserName + " disconnected!");
@@ -387,7 +386,7 @@ namespace Server
                 currentGame.AddNewPlayer(user);
 
                 ChooseGameConfirm info = new ChooseGameConfirm();
-                info.Map = _serializer.Serialize<Logic.Map>(currentGame.MapOfTheGame); ;
+                info.Map = _serializer.Serialize<Logic.Map>(currentGame.MapOfTheGame);
                 foreach (var item in currentGame.GamersInfo)
                 {
                     info.Gamers.Add(item);
