@@ -1,7 +1,6 @@
 using System;
 using Protocol;
 using Server.Network;
-using System.Net.Sockets;
 
 namespace ServerLogic
 {
@@ -53,10 +52,7 @@ namespace ServerLogic
 
         private void _network_OnPackageReceived(object sender, PackageReceivedEventArgs e)
         {
-            Command command = e.Command;
-            byte[] data = e.Data;
-
-            FirePackageReceived(command, data);
+            FirePackageReceived(e.Command, e.Data);
         }
 
         public void Send(Command command, byte[] data)

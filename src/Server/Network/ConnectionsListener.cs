@@ -28,7 +28,7 @@ namespace Server.Network
         //true  - стадия активности
         protected bool _started;
         
-        public System.Net.IPAddress IP  //Возвращает IP-адрес слушателя
+        public IPAddress IP  //Возвращает IP-адрес слушателя
         { 
             get { return ((IPEndPoint)_acceptSocket.LocalEndPoint).Address; }
         } 
@@ -147,7 +147,7 @@ namespace Server.Network
                 if (e.SocketErrorCode != SocketError.OperationAborted)
                     _acceptSocket.BeginAccept(AcceptCallback, null);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 CloseConnection(connection);
             }

@@ -1,5 +1,4 @@
 using Protocol;
-using System.Net.Sockets;
 
 namespace Server.Network
 {

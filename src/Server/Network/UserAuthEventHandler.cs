@@ -1,5 +1,3 @@
-using Server.Network;
-
 namespace Server.Network
 {
     //Представляет метод, обрабатывающий событие авторизации пользователя
